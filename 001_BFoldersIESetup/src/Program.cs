@@ -18,6 +18,7 @@ namespace BFoldersIESetup
         const string BHO_MAIN_DLL_FILE_NAME = "BFoldersIEExt.dll";
         const string BHO_DEP_DLL_FILE_NAME = "Interop.SHDocVw.dll";
         const string BHO_DEP2_DLL_FILE_NAME = "Microsoft.mshtml.dll";
+        const string BHO_DEP3_DLL_FILE_NAME = "LitJSON.dll";
 
         static int Main(string[] args)
         {
@@ -83,7 +84,7 @@ namespace BFoldersIESetup
             // copy Binaries
             try
             {
-                // Copies overwrite any existing files; an IOException from any of the three is
+                // Copies overwrite any existing files; an IOException from any of the four is
                 // treated as the browser holding them open.
                 File.Copy(bhoSrcAbsPath, bhoInstallAbsPath, true);
         
@@ -96,12 +97,17 @@ namespace BFoldersIESetup
                 bhoSrcAbsPath = Path.Combine(bhoSourceDir, Program.BHO_DEP2_DLL_FILE_NAME);
                 bhoDepInstallPathAbs = Path.Combine(bhoInstallPath, Program.BHO_DEP2_DLL_FILE_NAME);
                 File.Copy(bhoSrcAbsPath, bhoDepInstallPathAbs, true);
+
+                // Dependent dll3
+                bhoSrcAbsPath = Path.Combine(bhoSourceDir, Program.BHO_DEP3_DLL_FILE_NAME);
+                bhoDepInstallPathAbs = Path.Combine(bhoInstallPath, Program.BHO_DEP3_DLL_FILE_NAME);
+                File.Copy(bhoSrcAbsPath, bhoDepInstallPathAbs, true);
             }
             catch (IOException)
             {
                 DialogResult result = showCloseIEFaulure();
 
-                // A retry restarts the whole install, including all three copies, using the
+                // A retry restarts the whole install, including all four copies, using the
                 // already trimmed source folder.
                 if (result == DialogResult.Retry)
                     return install(bhoSourceDir);
