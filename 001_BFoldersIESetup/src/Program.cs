@@ -84,8 +84,8 @@ namespace BFoldersIESetup
             // copy Binaries
             try
             {
-                // Copies overwrite any existing files; an IOException from any of the four is
-                // treated as the browser holding them open.
+                // Copies overwrite any existing files; an IOException from any of the four, other
+                // than a missing source file or folder, is treated as the browser holding them open.
                 File.Copy(bhoSrcAbsPath, bhoInstallAbsPath, true);
         
                 // Dependent dll
@@ -103,7 +103,7 @@ namespace BFoldersIESetup
                 bhoDepInstallPathAbs = Path.Combine(bhoInstallPath, Program.BHO_DEP3_DLL_FILE_NAME);
                 File.Copy(bhoSrcAbsPath, bhoDepInstallPathAbs, true);
             }
-            catch (IOException)
+            catch (IOException e) when (!(e is FileNotFoundException || e is DirectoryNotFoundException))
             {
                 DialogResult result = showCloseIEFaulure();
 

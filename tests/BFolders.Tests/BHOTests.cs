@@ -35,8 +35,8 @@ namespace BFolders.Tests
             _bho.SetSite (null);
         }
 
-        // Answers each request with the JSON given
-        void listen (String json) {
+        // Answers each request with the JSON given, under the status given
+        void listen (String json, int status = 200) {
             _listener = new HttpListener ();
             _listener.Prefixes.Add ("http://127.0.0.1:8125/");
             _listener.Start ();
@@ -49,6 +49,7 @@ namespace BFolders.Tests
                             _requests.Add (context.Request.RawUrl);
                         }
                         var bytes = Encoding.UTF8.GetBytes (json);
+                        context.Response.StatusCode = status;
                         context.Response.OutputStream.Write (bytes, 0, bytes.Length);
                         context.Response.Close ();
                     }
@@ -120,6 +121,47 @@ namespace BFolders.Tests
             retryNotification ().Controls [0].Controls.OfType<Button> ().Single ().PerformClick ();
             waitFor (() => values () [1] == "pw");
             Assert.Null (retryNotification ());
+        }
+
+        // Runs what is posted to it when pumped, and tells whether it has run any, so that an exception
+        // in a completion reaches the test, as Windows Forms on Internet Explorer's thread reports it;
+        // Mono's context drops it
+        class PumpedContext : SynchronizationContext
+        {
+            readonly Queue<Action> _posted = new Queue<Action> ();
+            bool _ran;
+
+            public override void Post (SendOrPostCallback d, object state) {
+                lock (_posted) {
+                    _posted.Enqueue (() => d (state));
+                }
+            }
+
+            public bool pump () {
+                Action action;
+                lock (_posted) {
+                    action = _posted.Count > 0 ? _posted.Dequeue () : null;
+                }
+                if (action != null) {
+                    _ran = true;
+                    action ();
+                }
+                return _ran;
+            }
+        }
+
+        // The app answering with an HTTP error leaves the page as it is
+        [Theory]
+        [InlineData ('L')]
+        [InlineData ('G')]
+        public void errorStatusFillsNothing (char key) {
+            open ();
+            var context = new PumpedContext ();
+            SynchronizationContext.SetSynchronizationContext (context);
+            listen ("", 500);
+            press (key);
+            waitFor (context.pump);
+            Assert.Equal (new[] { "", "" }, values ());
         }
 
         [Theory]

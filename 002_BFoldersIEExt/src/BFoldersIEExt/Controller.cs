@@ -104,7 +104,7 @@ namespace BFoldersIEExt
         void sendGeneratePasswordCommand (IHTMLDocument2 doc) {
             var pathAndQueryString = "gen?url=" + Uri.EscapeDataString(doc.url);
             sendCommand(pathAndQueryString, delegate(Response response) {
-                if (response.password == null) {
+                if (response == null || response.password == null) {
                     return;
                 }
 
@@ -128,7 +128,7 @@ namespace BFoldersIEExt
         void sendQueryCommand (IHTMLDocument2 doc) {
             var pathAndQueryString = "query?url=" + Uri.EscapeDataString(doc.url);
             sendCommand(pathAndQueryString, delegate(Response response) {
-                if (response.login == null) {
+                if (response == null || response.login == null) {
                     return;
                 }
                 var window = getTopWindow ();
