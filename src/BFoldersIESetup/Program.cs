@@ -105,7 +105,7 @@ namespace BFoldersIESetup
             }
             catch (IOException e) when (!(e is FileNotFoundException || e is DirectoryNotFoundException))
             {
-                DialogResult result = showCloseIEFaulure();
+                DialogResult result = showCloseIEFailure();
 
                 // A retry restarts the whole install, including all four copies, using the
                 // already trimmed source folder.
@@ -133,7 +133,7 @@ namespace BFoldersIESetup
             return true;
         }
 
-        static DialogResult showCloseIEFaulure()
+        static DialogResult showCloseIEFailure()
         {
             return MessageBox.Show("Please close Internet Explorere and try again.", "Error",
                                     MessageBoxButtons.RetryCancel,
@@ -180,7 +180,7 @@ namespace BFoldersIESetup
             }
             catch (UnauthorizedAccessException)
             {
-                DialogResult result = showCloseIEFaulure();
+                DialogResult result = showCloseIEFailure();
 
                 // Each retry recurses, so repeated Retry answers deepen the stack until the user
                 // cancels or the delete succeeds.
