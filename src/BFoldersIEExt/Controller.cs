@@ -44,7 +44,7 @@ namespace BFoldersIEExt
 
             // what to do when worker completes its task (notify the user)
             bw.RunWorkerCompleted += new RunWorkerCompletedEventHandler(
-                delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
+                delegate(object sender, RunWorkerCompletedEventArgs e) {
                     if (e.Result is Response) {
                         var response = e.Result as Response;
                         if(response.status == "OK") {
@@ -92,7 +92,7 @@ namespace BFoldersIEExt
                 notification.Close ();
             }
 
-            var btnRetry = new System.Windows.Forms.Button ();
+            var btnRetry = new Button ();
             btnRetry.Text = "Retry";
             btnRetry.Click += delegate(object sender, EventArgs e) {
                 sendCommand(pathAndQueryString, callback, shouldAskToRetry:true);
@@ -116,13 +116,12 @@ namespace BFoldersIEExt
         }
 
         void appendNotification (String msg, String id, Button actionButton, int persistence) {
-            var actionButtons = new System.Windows.Forms.Button[] { actionButton };
+            var actionButtons = new Button[] { actionButton };
             _bho._notificationBox.appendNotification (msg, id, actionButtons, persistence);
         }
 
         String getSiteIgnoreListStorageFilePath () {
-            var SpecialFolderApplicationData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return Path.Combine (SpecialFolderApplicationData, @"B-Folders4\IgnoreURLList.txt");
+            return Path.Combine (Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"B-Folders4\IgnoreURLList.txt");
         }
 
         void sendQueryCommand (IHTMLDocument2 doc) {
@@ -168,20 +167,20 @@ namespace BFoldersIEExt
         
 
         void sendSaveCommand(Login login) {
-            var pathAndQueryString = "url=" + Uri.EscapeDataString(login.url);
+            var queryString = "url=" + Uri.EscapeDataString(login.url);
             if (login.username != null) {
-                pathAndQueryString += "&username=" + Uri.EscapeDataString(login.username);
+                queryString += "&username=" + Uri.EscapeDataString(login.username);
             }
             if (login.password != null) {
-                pathAndQueryString += "&password=" + Uri.EscapeDataString(login.password);
+                queryString += "&password=" + Uri.EscapeDataString(login.password);
             }
 
             var formKindForTransport = getFormKindForTransport(login.formKind);
             if (formKindForTransport != null) {
-                pathAndQueryString += "&formkind=" + Uri.EscapeDataString(formKindForTransport);
+                queryString += "&formkind=" + Uri.EscapeDataString(formKindForTransport);
             }
 
-            var cmd = "save?" + pathAndQueryString;
+            var cmd = "save?" + queryString;
 
             sendCommand(cmd, delegate(Response response) {
             }, shouldAskToRetry:false);
